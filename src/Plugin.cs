@@ -53,7 +53,7 @@ namespace SummitWatchCN
         {
             // Save failures are swallowed so unpatching below still runs on shutdown.
             try { BlacklistStore.Save(); } catch { }
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -35,7 +35,7 @@ namespace SummitWatchCN.Blacklist
                 // change its arguments or outcome.
                 harmony.Patch(target, null,
                     new HarmonyMethod(typeof(KickPatch), nameof(AfterKick)),
-                    null, null, null);
+                    null, null);
                 // Every failure path logs a warning and returns, so a missing method only turns
                 // off auto-blacklisting.
                 Plugin.Log.LogInfo("KickPatch 已安装：主机踢出玩家将自动加入本地黑名单。");
