@@ -126,8 +126,8 @@ namespace SummitWatchCN.I18n
                 var asm = (dt != null) ? dt.Assembly : null;
                 if (diag) Plugin.Log.LogInfo("[DIAG]   frame" + i + " [" + ((asm != null) ? asm.GetName().Name : "<null>") + "] " + ((dt != null) ? dt.FullName : "<null type>") + "::" + ((m != null) ? m.Name : "<null method>"));
                 // Unity GUI, this plugin and Harmony frames are wrappers around the real caller,
-                // so they are passed over.
-                if (asm == typeof(GUI).Assembly || asm == typeof(GUILayout).Assembly || asm == Assembly.GetExecutingAssembly() || (asm != null && asm.GetName().Name == "0Harmony")) continue;
+                // so they are passed over; a patched method's replacement has no declaring type.
+                if (asm == typeof(GUI).Assembly || asm == typeof(GUILayout).Assembly || asm == Assembly.GetExecutingAssembly() || asm == null || asm.GetName().Name == "0Harmony") continue;
                 if (relevant == null) relevant = m;           // 记录最近的非 GUI 帧用于缓存
                 if (asm == sw) { firstSW = true; break; }   // 有 SW 帧，直接判定
             }
