@@ -149,6 +149,7 @@ namespace SummitWatchCN.Blacklist
 
         public void ShowToast(string text)
         {
+            if (!BlacklistConfig.ToastsEnabled.Value) return;
             _toast = text;
             // The toast stays visible for 6 seconds of unscaled time. A new toast replaces the
             // current one and restarts the timer.
@@ -239,7 +240,8 @@ namespace SummitWatchCN.Blacklist
                 var stale = new List<int>();
                 foreach (var key in _states.Keys)
                     if (!present.Contains(key)) stale.Add(key);
-                foreach (var key in stale) _states.Remove(key);
+                // A player still being kicked is checked once more, so the kick's success is reported.
+                foreach (var key in stale) { TickKicking(null, _states[key]); _states.Remove(key); }
             }
         }
 
@@ -338,8 +340,8 @@ namespace SummitWatchCN.Blacklist
             // Kicking stays set and resumes if it becomes master again.
             if (!st.Kicking || !PhotonNetwork.IsMasterClient) return;
 
-            // 判定：在大厅玩家列表里还能不能找到他
-            if (!GameKick.StillInRoom(p.ActorNumber))
+            // 判定：在大厅玩家列表里还能不能找到他（已不在列表中的玩家以 null 传入）
+            if (p == null || !GameKick.StillInRoom(p.ActorNumber))
             {
                 st.Kicking = false;
                 ShowToast(st.Name + " 已被踢出大厅");
