@@ -24,11 +24,13 @@ public static class PlayerHandler
 {
     private static readonly Dictionary<int, GameObject> Spawned = new Dictionary<int, GameObject>();
 
-    /// <summary>The host's kick: the player is disconnected from the room.</summary>
+    /// <summary>The host's kick: that player's client is told to leave the room.</summary>
     public static void Kick(int actorNumber)
     {
-        var p = PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom.GetPlayer(actorNumber) : null;
-        if (p != null) PhotonNetwork.CloseConnection(p);
+        var p = PhotonNetwork.IsMasterClient ? PhotonNetwork.CurrentRoom.GetPlayer(actorNumber) : null;
+        if (p == null || p.IsLocal) return;
+        System.Console.WriteLine("[Game] PlayerHandler.Kick: " + p.NickName + " (actor " + actorNumber + ")");
+        p.RequestLeave();
     }
 
     /// <summary>A new character and player object for a player who joined.</summary>

@@ -17,6 +17,8 @@ namespace Host
     public sealed class Session
     {
         private const float FrameSeconds = 0.1f;
+        /// <summary>Real time that a waited frame takes, so that work on other threads goes on.</summary>
+        private const int WaitFrameMilliseconds = 10;
         private readonly TextWriter _out;
 
         /// <summary>The game's and SummitWatch's assemblies are in before any plug-in wakes.</summary>
@@ -79,7 +81,7 @@ namespace Host
                     break;
                 case "wait":
                     var frames = (int)Math.Round(double.Parse(words[1], CultureInfo.InvariantCulture) / FrameSeconds);
-                    for (int i = 0; i < frames; i++) { EngineLoop.Frame(FrameSeconds); Thread.Sleep((int)(FrameSeconds * 1000)); }
+                    for (int i = 0; i < frames; i++) { EngineLoop.Frame(FrameSeconds); Thread.Sleep(WaitFrameMilliseconds); }
                     break;
                 case "show":
                     EngineLoop.Frame(FrameSeconds);
@@ -96,6 +98,7 @@ namespace Host
                     }
                     break;
                 case "quit":
+                    PhotonNetwork.LeaveRoom(false);
                     EngineLoop.DestroyAll();
                     return false;
                 default:

@@ -23,6 +23,15 @@ namespace Photon.Realtime
         public bool IgnoresKicks { get; set; }
         public bool IsMasterClient => Room != null && Room.MasterClientId == ActorNumber;
 
+        /// <summary>
+        /// What this player's client does when told to leave (a kick, or its connection closed by
+        /// the host): it leaves on a later frame, unless it ignores kicks.
+        /// </summary>
+        public void RequestLeave()
+        {
+            Photon.Pun.PhotonNetwork.Kicked.Add(new KeyValuePair<int, int>(ActorNumber, Time.frameCount));
+        }
+
         public Player(int actorNumber, string nickName, string userId, bool isLocal)
         {
             ActorNumber = actorNumber; NickName = nickName; UserId = userId; IsLocal = isLocal;
@@ -68,7 +77,7 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         /// <summary>Kicked actors, with the frame in which the kick was sent.</summary>
-        private static readonly List<KeyValuePair<int, int>> Kicked = new List<KeyValuePair<int, int>>();
+        internal static readonly List<KeyValuePair<int, int>> Kicked = new List<KeyValuePair<int, int>>();
         private static KickHandler _handler;
 
         public static Room CurrentRoom { get; private set; }
@@ -107,12 +116,11 @@ namespace Photon.Pun
         public static bool CloseConnection(Player kickPlayer)
         {
             if (!IsMasterClient || kickPlayer == null || kickPlayer.IsLocal) return false;
-            Kicked.Add(new KeyValuePair<int, int>(kickPlayer.ActorNumber, Time.frameCount));
-            Console.WriteLine("[Photon] closing the connection of " + kickPlayer.NickName + " (actor " + kickPlayer.ActorNumber + ")");
+            Console.WriteLine("[Photon] CloseConnection: " + kickPlayer.NickName + " (actor " + kickPlayer.ActorNumber + ")");
+            kickPlayer.RequestLeave();
             return true;
         }
 
-        /// <summary>A kicked client leaves in a frame after the kick, unless it ignores kicks.</summary>
         internal static void ServiceKicks()
         {
             foreach (var kick in Kicked.ToArray())
