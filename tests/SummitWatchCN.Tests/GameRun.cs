@@ -39,8 +39,8 @@ namespace SummitWatchCN.Tests
 
         /// <summary>
         /// Runs the start command on the steps and returns all it printed. A step is a script of
-        /// command lines, or an action run between them. "@until TEXT" waits (with "wait 0.1") until
-        /// TEXT has been printed.
+        /// command lines, or an action run between them. "@until TEXT" runs "show" until TEXT has
+        /// been printed since the last "@until" or action.
         /// </summary>
         public string Run(params object[] steps) => RunWith(null, steps);
 
@@ -64,19 +64,21 @@ namespace SummitWatchCN.Tests
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
             p.StandardInput.AutoFlush = true;
+            int mark = 0;
             foreach (var step in steps)
             {
-                if (step is Action act) { act(); continue; }
+                if (step is Action act) { act(); mark = Printed().Length; continue; }
                 foreach (var line in ((string)step).Replace("\r", "").Split('\n'))
                 {
                     if (!line.StartsWith("@until ")) { p.StandardInput.WriteLine(line); continue; }
                     var until = DateTime.UtcNow.AddSeconds(90);
-                    while (!Printed().Contains(line.Substring(7)))
+                    while (Printed().IndexOf(line.Substring(7), mark, StringComparison.Ordinal) < 0)
                     {
                         if (DateTime.UtcNow > until) throw new TimeoutException("never printed: " + line.Substring(7) + "\n" + Printed());
-                        p.StandardInput.WriteLine("wait 0.1");
-                        Thread.Sleep(50);
+                        p.StandardInput.WriteLine("show");
+                        Thread.Sleep(100);
                     }
+                    mark = Printed().Length;
                 }
             }
             p.StandardInput.Close();

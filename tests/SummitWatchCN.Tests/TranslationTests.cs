@@ -22,12 +22,13 @@ namespace SummitWatchCN.Tests
             using var game = new Game();
             var output = game.Run("room Lobby\njoin 2 Bob 76561198000000002\nkey F8\nclick 资料\nclick 请求踢出\nshow\nwait 10\nshow\nquit");
 
-            foreach (var shown in new[] { After(output, "box: 峰会监视"), After(output, "[SummitWatch] asked") })
+            var first = After(output, "box: 峰会监视", PanelTitle);
+            Assert.Contains("box: 已向主机发送踢出请求", first);
+            foreach (var sw in new[] { first, After(output.Substring(output.LastIndexOf("box: 峰会监视", StringComparison.Ordinal)), "box: 峰会监视", PanelTitle) })
             {
-                var sw = After(shown, "box: 峰会监视", PanelTitle);
                 foreach (var line in new[] { "label: Bob\nlabel: 玩家", "label: 你", "window: 峰会监视\nlabel: 大厅玩家", "button: 资料", "button: 请求踢出",
                     "label: 主机未安装峰会监视", "button: 关闭", "label: 提示：按 F6 显示或隐藏面板", "window: 玩家资料", "label: 名称：Bob",
-                    "label: Steam ID：76561198000000002", "label: 编号：2", "label: 身份：玩家", "box: 已向主机发送踢出请求" })
+                    "label: Steam ID：76561198000000002", "label: 编号：2", "label: 身份：玩家" })
                     Assert.Contains(line, sw);
                 Assert.DoesNotContain("Summit Watch", sw);
             }
@@ -53,6 +54,7 @@ namespace SummitWatchCN.Tests
         public void SummitWatchsBox_IsTranslated_AfterThePluginsToastWentFirst()
         {
             using var game = new Game();
+            game.Cfg("[Network]\nEnableNetwork = false\n");
             var output = game.Run("key F8\nclick 重载名单\nkey F8\nroom Lobby\nshow\nquit");
 
             Assert.Contains("box: 黑名单：\\n黑名单已重新加载", output);
