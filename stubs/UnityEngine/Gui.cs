@@ -171,7 +171,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) { _pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) { return _pixels[y * width + x]; }
         public void Apply() { }
     }
 

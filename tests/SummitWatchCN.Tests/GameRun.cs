@@ -28,6 +28,9 @@ namespace SummitWatchCN.Tests
             return this;
         }
 
+        /// <summary>How many times part stands in text.</summary>
+        public static int Count(string text, string part) => text.Split(part).Length - 1;
+
         public static string Entry(string id, string name, string note = "") =>
             "{\"id\":\"" + id + "\",\"name\":\"" + name + "\",\"note\":\"" + note + "\",\"added\":\"2026-01-01 00:00:00\"}";
 

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Xunit;
+using static SummitWatchCN.Tests.Game;
 
 namespace SummitWatchCN.Tests
 {
@@ -8,8 +9,6 @@ namespace SummitWatchCN.Tests
     {
         const string AliceId = "76561198000000002";
         const string Found = "[黑名单附属] 发现黑名单玩家 ";
-
-        static int Count(string text, string part) => text.Split(part).Length - 1;
 
         static Game Listed(string cfg = "") => new Game().Cfg(cfg).List(Game.Entry(AliceId, "Alice", "test"));
 

@@ -67,7 +67,7 @@ namespace SummitWatchCN.Tests
             using var game = new Game();
             var output = game.RunWith("1", "room Lobby\njoin 2 Bob -\nkey F6\nkey F8\nwait 2\nquit");
 
-            int Count(string s) => output.Split(s).Length - 1;
+            int Count(string part) => Game.Count(output, part);
             Assert.Equal(8, Count("[DIAG] 已补丁目标: UnityEngine.GUI"));
             Assert.Equal(5, Count("[DIAG] ---- 调用栈帧"));
             Assert.Contains("[SummitWatch] SummitWatch.MiniOverlay::Draw", output);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Xunit;
+using static SummitWatchCN.Tests.Game;
 
 namespace SummitWatchCN.Tests
 {
@@ -8,8 +9,6 @@ namespace SummitWatchCN.Tests
     {
         const string Offline = "[Network]\nEnableNetwork = false\n";
         const string Bob = "76561198000000003";
-
-        static int Count(string text, string part) => text.Split(part).Length - 1;
 
         /// <summary>What the last "show" drew, from its first control on.</summary>
         static string LastFrame(string output, string firstControl) => output.Substring(output.LastIndexOf(firstControl, StringComparison.Ordinal));
