@@ -85,7 +85,8 @@ namespace Host
                     break;
                 case "show":
                     EngineLoop.Frame(FrameSeconds);
-                    foreach (var c in GUIRecorder.Drawn) _out.WriteLine(c);
+                    // One write, so that log lines from other threads do not land inside a frame.
+                    _out.Write(string.Concat(GUIRecorder.Drawn.Select(c => c + "\n")));
                     break;
                 case "players":
                     foreach (var pl in PhotonNetwork.PlayerList)

@@ -19,7 +19,8 @@ namespace SummitWatchCN.Tests
             var output = game.Run("room Lobby\njoin 2 Alice " + AliceId + "\nshow\nwait 2\nshow\nplayers\nquit");
 
             Assert.Contains("box: 黑名单：\\n发现黑名单玩家 Alice，正在踢出…", output);
-            Assert.Contains("[Game] PlayerHandler.Kick: Alice (actor 2)\n[Photon] CloseConnection: Alice (actor 2)", output);
+            Assert.Contains("[Game] PlayerHandler.Kick: Alice (actor 2)\n", output);
+            Assert.Contains("[Photon] CloseConnection: Alice (actor 2)\n", output);
             Assert.Contains("[SummitWatch evidence] [黑名单附属] 主机踢出 Alice（ID: " + AliceId + "），原因：进房自动踢出", output);
             Assert.Contains("box: 黑名单：\\nAlice 已被踢出大厅", output);
             Assert.Contains("[SummitWatch evidence] [黑名单附属] Alice 已离开大厅，踢出成功", output);

@@ -20,7 +20,10 @@ namespace SummitWatchCN.Tests
         public void SummitWatchScreens_ShowInChinese_FromTheFirstFrame_AndAfterManyFrames()
         {
             using var game = new Game();
-            var output = game.Run("room Lobby\njoin 2 Bob 76561198000000002\nkey F8\nclick 资料\nclick 请求踢出\nshow\nwait 10\nshow\nquit");
+            var output = game.Run("room Lobby\njoin 2 Bob 76561198000000002\nshow\nkey F8\nclick 资料\nclick 请求踢出\nshow\nwait 10\nshow\nquit");
+
+            Assert.StartsWith("box: 峰会监视\nlabel: Me\nlabel: 你\nlabel: Bob\nlabel: 玩家\n", After(output, "box: "));
+            output = output.Substring(output.IndexOf("[SummitWatch] asked", StringComparison.Ordinal));
 
             var first = After(output, "box: 峰会监视", PanelTitle);
             Assert.Contains("box: 已向主机发送踢出请求", first);
