@@ -99,7 +99,6 @@ namespace Host
                     }
                     break;
                 case "quit":
-                    PhotonNetwork.LeaveRoom(false);
                     EngineLoop.DestroyAll();
                     return false;
                 default:

@@ -118,7 +118,7 @@ namespace SummitWatchCN.Tests
             var output = game.Run(AsClient + "join 2 Alice " + AliceId + "\nshow\nwait 1\nplayers\nquit");
             Assert.Contains("box: 黑名单：\\n发现黑名单玩家 Alice（当前为仅提示模式）", output);
             Assert.Contains("2 Alice " + AliceId + " muted=no hidden=no", output);
-            Assert.Equal(1, Count(output, "[Photon] Me (actor 1) left room"));
+            Assert.DoesNotContain("[Photon] Me (actor 1) left room", output);
         }
 
         [Fact]
