@@ -31,6 +31,9 @@ namespace SummitWatchCN.Tests
         /// <summary>How many times part stands in text.</summary>
         public static int Count(string text, string part) => text.Split(part).Length - 1;
 
+        /// <summary>The output from the last place where "from" stands on, such as the last frame shown.</summary>
+        public static string LastFrame(string output, string from) => output.Substring(output.LastIndexOf(from, StringComparison.Ordinal));
+
         public static string Entry(string id, string name, string note = "") =>
             "{\"id\":\"" + id + "\",\"name\":\"" + name + "\",\"note\":\"" + note + "\",\"added\":\"2026-01-01 00:00:00\"}";
 

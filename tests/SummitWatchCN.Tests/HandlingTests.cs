@@ -24,7 +24,7 @@ namespace SummitWatchCN.Tests
             Assert.Contains("[SummitWatch evidence] [黑名单附属] 主机踢出 Alice（ID: " + AliceId + "），原因：进房自动踢出", output);
             Assert.Contains("box: 黑名单：\\nAlice 已被踢出大厅", output);
             Assert.Contains("[SummitWatch evidence] [黑名单附属] Alice 已离开大厅，踢出成功", output);
-            Assert.DoesNotContain("2 Alice", output.Substring(output.LastIndexOf("1 Me ")));
+            Assert.DoesNotContain("2 Alice", LastFrame(output, "1 Me "));
         }
 
         [Fact]

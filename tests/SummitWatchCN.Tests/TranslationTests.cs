@@ -27,7 +27,7 @@ namespace SummitWatchCN.Tests
 
             var first = After(output, "box: 峰会监视", PanelTitle);
             Assert.Contains("box: 已向主机发送踢出请求", first);
-            foreach (var sw in new[] { first, After(output.Substring(output.LastIndexOf("box: 峰会监视", StringComparison.Ordinal)), "box: 峰会监视", PanelTitle) })
+            foreach (var sw in new[] { first, After(Game.LastFrame(output, "box: 峰会监视"), "box: 峰会监视", PanelTitle) })
             {
                 foreach (var line in new[] { "label: Bob\nlabel: 玩家", "label: 你", "window: 峰会监视\nlabel: 大厅玩家", "button: 资料", "button: 请求踢出",
                     "label: 主机未安装峰会监视", "button: 关闭", "label: 提示：按 F6 显示或隐藏面板", "window: 玩家资料", "label: 名称：Bob",
@@ -47,7 +47,7 @@ namespace SummitWatchCN.Tests
 
             foreach (var output in new[] { swFirst, pluginFirst })
             {
-                var last = output.Substring(output.LastIndexOf("box: 峰会监视", StringComparison.Ordinal));
+                var last = Game.LastFrame(output, "box: 峰会监视");
                 Assert.Contains("label: 主机\nlabel: 玩家\nbutton: 资料\nbutton: 请求踢出", After(last, "window: 峰会监视", PanelTitle));
                 Assert.Contains("label: Host\nlabel: 76561198000000002", After(last, PanelTitle));
             }

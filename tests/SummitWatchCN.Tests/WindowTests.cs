@@ -10,9 +10,6 @@ namespace SummitWatchCN.Tests
         const string Offline = "[Network]\nEnableNetwork = false\n";
         const string Bob = "76561198000000003";
 
-        /// <summary>What the last "show" drew, from its first control on.</summary>
-        static string LastFrame(string output, string firstControl) => output.Substring(output.LastIndexOf(firstControl, StringComparison.Ordinal));
-
         /// <summary>The players list of the window that starts at "from".</summary>
         static string Players(string from)
         {
