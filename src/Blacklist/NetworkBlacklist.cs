@@ -271,11 +271,14 @@ namespace SummitWatchCN.Blacklist
             int cb = text.IndexOf('[', k);
             if (cb < 0) return null;
             // Counts bracket depth to find the matching ']'. Brackets inside string values are
-            // counted too.
+            // passed over.
             int depth = 0, i = cb, close = -1;
+            bool inStr = false;
             for (; i < text.Length; i++)
             {
-                if (text[i] == '[') depth++;
+                if (inStr) { if (text[i] == '\\') i++; else if (text[i] == '"') inStr = false; }
+                else if (text[i] == '"') inStr = true;
+                else if (text[i] == '[') depth++;
                 else if (text[i] == ']') { depth--; if (depth == 0) { close = i; break; } }
             }
             if (close < 0) return null;
@@ -310,13 +313,16 @@ namespace SummitWatchCN.Blacklist
             int pos = 0;
             while (true)
             {
-                // Each top-level '{' ... '}' becomes one object body without its braces. Parsing
-                // stops at the first unmatched '{'.
+                // Each top-level '{' ... '}' becomes one object body without its braces; braces
+                // inside string values are passed over. Parsing stops at the first unmatched '{'.
                 int ob = arr.IndexOf('{', pos); if (ob < 0) break;
                 int depth = 0, j = ob, cb = -1;
+                bool inStr = false;
                 for (; j < arr.Length; j++)
                 {
-                    if (arr[j] == '{') depth++;
+                    if (inStr) { if (arr[j] == '\\') j++; else if (arr[j] == '"') inStr = false; }
+                    else if (arr[j] == '"') inStr = true;
+                    else if (arr[j] == '{') depth++;
                     else if (arr[j] == '}') { depth--; if (depth == 0) { cb = j; break; } }
                 }
                 if (cb < 0) break;

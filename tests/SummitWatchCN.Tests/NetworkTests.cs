@@ -63,13 +63,13 @@ namespace SummitWatchCN.Tests
         }
 
         [Fact]
-        public void Parser_ReadsEscapes_NestedBrackets_MissingFields_AndNonNumericStrikes()
+        public void Parser_ReadsEscapes_NestedBrackets_UnbalancedBracketsInStrings_MissingFields_AndNonNumericStrikes()
         {
             using var server = new JsonServer("{\"entries\":[{\"id\":\"76561198000000081\",\"name\":\"a\\\"b\\\\c\\td\",\"reason\":\"[x] {y}\",\"tags\":[[1],{\"k\":[2]}]},"
-                + "{\"id\":\"76561198000000082\"}],\"pardons\":[{\"id\":\"76561198000000082\",\"until\":\"2999-01-01\",\"strikes\":\"two\"}],\"admins\":[]}");
+                + "{\"id\":\"76561198000000083\",\"name\":\"[CN\",\"reason\":\"spam }:(\"},{\"id\":\"76561198000000082\"}],\"pardons\":[{\"id\":\"76561198000000082\",\"until\":\"2999-01-01\",\"strikes\":\"two\"}],\"admins\":[]}");
             using var game = Pointing(server.Url);
             var output = game.Run("key F8\n@until 网络黑名单来源\nshow\nquit");
-            Assert.Contains("label: 76561198000000081\nlabel: a\"b\\ctd\nlabel: [x] {y}\nlabel: 76561198000000082\nlabel: (无名称)\nlabel: 限时赦免观察中\nlabel: \n", output);
+            Assert.Contains("label: 76561198000000081\nlabel: a\"b\\ctd\nlabel: [x] {y}\nlabel: 76561198000000083\nlabel: [CN\nlabel: spam }:(\nlabel: 76561198000000082\nlabel: (无名称)\nlabel: 限时赦免观察中\nlabel: \n", output);
             Assert.Contains("赦免观察 1 条", output);
             Assert.DoesNotContain("【你是网络名单管理员】", output);
         }
