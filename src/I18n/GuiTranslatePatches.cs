@@ -133,9 +133,9 @@ namespace SummitWatchCN.I18n
             }
             if (relevant == null) return false;
             byte cached;
-            // The cache is keyed on the nearest non-wrapper frame, so a method's first verdict is
-            // reused even if a later call reaches it from a different stack.
-            if (CallerCache.TryGetValue(relevant, out cached)) return cached == 1;
+            // The cache is keyed on the nearest non-wrapper frame. Its verdict is reused only for a
+            // SummitWatch method: a shared helper's verdict depends on who called it.
+            if (relevant.DeclaringType.Assembly == sw && CallerCache.TryGetValue(relevant, out cached)) return cached == 1;
             CallerCache[relevant] = (byte)(firstSW ? 1 : 0);
             return firstSW;
         }

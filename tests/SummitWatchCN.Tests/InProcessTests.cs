@@ -1,5 +1,7 @@
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using HarmonyLib;
 using Host;
 using SummitWatch;
 using SummitWatchCN.Blacklist;
@@ -33,6 +35,31 @@ namespace SummitWatchCN.Tests
                 Assert.Contains("box: Summit Watch\nlabel: Me\nlabel: You", Show(s));
             }
             finally { s.Run("quit"); }
+        }
+
+        /// <summary>A drawing helper that another plug-in shares with its own screens and SummitWatch's panel.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void SharedLabel(string text) => GUILayout.Label(text);
+        static void DrawPanelPostfix() => SharedLabel("Kick request sent to the host");
+
+        [Fact]
+        public void AHelperThatDrewForAnotherCallerFirst_IsTranslatedWhenSummitWatchCallsIt_AndOnlyThen()
+        {
+            using var game = new Game();
+            var s = new Session(game.Dir, TextWriter.Null);
+            var harmony = new Harmony("swcn.tests.shared-helper");
+            try
+            {
+                harmony.Patch(AccessTools.Method(typeof(Watch), "DrawPanel"), postfix: new HarmonyMethod(typeof(InProcessTests), nameof(DrawPanelPostfix)));
+                SharedLabel("Kick request sent to the host");
+                Assert.Equal("label: Kick request sent to the host", GUIRecorder.Drawn[^1]);
+                s.Run("room Lobby");
+                s.Run("key F6");
+                Assert.Contains("button: 关闭\nlabel: 已向主机发送踢出请求", Show(s));
+                SharedLabel("Kick request sent to the host");
+                Assert.Equal("label: Kick request sent to the host", GUIRecorder.Drawn[^1]);
+            }
+            finally { harmony.UnpatchAll(harmony.Id); s.Run("quit"); }
         }
 
         [Fact]
