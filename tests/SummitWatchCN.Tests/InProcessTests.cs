@@ -38,7 +38,7 @@ namespace SummitWatchCN.Tests
         }
 
         /// <summary>A drawing helper that another plug-in shares with its own screens and SummitWatch's panel.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
         static void SharedLabel(string text) => GUILayout.Label(text);
         static void DrawPanelPostfix() => SharedLabel("Kick request sent to the host");
 
