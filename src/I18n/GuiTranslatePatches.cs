@@ -23,11 +23,11 @@ namespace SummitWatchCN.I18n
         {
             try
             {
-                foreach (var asm in (AppDomain.CurrentDomain.GetAssemblies()))
+                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     // Matched by simple assembly name; the first match wins and later copies are
                     // ignored.
-                    if ((asm.GetName().Name == "SummitWatch"))
+                    if (asm.GetName().Name == "SummitWatch")
                     {
                         _swAssembly = asm;
                         break;
@@ -36,7 +36,7 @@ namespace SummitWatchCN.I18n
 
                 // Without the SummitWatch assembly, FromSummitWatch could never return true, so no
                 // GUI method is patched at all.
-                if ((_swAssembly == null))
+                if (_swAssembly == null)
                 {
                     Plugin.Log.LogWarning("未找到 SummitWatch 程序集，汉化补丁未安装。");
                     return;
@@ -67,7 +67,7 @@ namespace SummitWatchCN.I18n
 
                 Plugin.Log.LogInfo("Summit Watch 界面汉化补丁已安装（面板/资料/迷你悬浮窗/提示/弹窗）。");
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Plugin.Log.LogWarning("汉化补丁应用失败: " + ex);
             }
@@ -97,8 +97,8 @@ namespace SummitWatchCN.I18n
             {
                 // Only the exact value "1" enables diagnostics; the config file's existence is the
                 // other switch.
-                if (System.Environment.GetEnvironmentVariable("SWCN_DIAG") == "1") return true;
-                return System.IO.File.Exists(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "BepInEx", "config", "SWCN_DIAG"));
+                if (Environment.GetEnvironmentVariable("SWCN_DIAG") == "1") return true;
+                return System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BepInEx", "config", "SWCN_DIAG"));
             }
             catch { return false; }
         }
@@ -115,11 +115,11 @@ namespace SummitWatchCN.I18n
             bool firstSW = false;
             // Frame dumps are logged only while fewer than five text calls have been counted, to
             // limit log volume.
-            bool diag = Diag && !(_diagCalls > 4);
+            bool diag = Diag && _diagCalls < 5;
             if (diag) Plugin.Log.LogInfo("[DIAG] ---- 调用栈帧 (skip=1) ----");
             // Scans at most 20 frames, so a SummitWatch caller deeper than that is treated as not
             // from SummitWatch.
-            for (int i = 1; i < System.Math.Min(st.FrameCount, 20); i++)   // 受深度上限约束，廉价
+            for (int i = 1; i < Math.Min(st.FrameCount, 20); i++)   // 受深度上限约束，廉价
             {
                 var m = st.GetFrame(i).GetMethod();
                 var dt = (m != null) ? m.DeclaringType : null;
@@ -150,12 +150,12 @@ namespace SummitWatchCN.I18n
             // The setting is read on every call, so toggling it takes effect on the next frame
             // without re-patching.
             if (!BlacklistConfig.LocalizationEnabled.Value) return;
-            bool f = FromSummitWatch();
+            bool fromSW = FromSummitWatch();
             // _diagCalls is read again after the increment, so under concurrency the logged number
             // can differ from the one that passed the check.
             if (Diag && System.Threading.Interlocked.Increment(ref _diagCalls) <= 80)
-                Plugin.Log.LogInfo("[DIAG] IMGUI 文本调用 #" + _diagCalls + " fromSW=" + f + " text=" + TextSnippet(text));
-            if (!f) return;
+                Plugin.Log.LogInfo("[DIAG] IMGUI 文本调用 #" + _diagCalls + " fromSW=" + fromSW + " text=" + TextSnippet(text));
+            if (!fromSW) return;
             var t = L10n.T(text);
             if (Diag && t != text && System.Threading.Interlocked.Increment(ref _diagHits) <= 40)
                 Plugin.Log.LogInfo("[DIAG] 汉化命中: " + TextSnippet(text) + " => " + TextSnippet(t));
