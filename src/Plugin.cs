@@ -4,7 +4,7 @@ using HarmonyLib;
 using SummitWatchCN.Blacklist;
 using SummitWatchCN.I18n;
 using UnityEngine;
-using BepInEng = BepInEx.Logging;
+using BepInEx.Logging;
 
 namespace SummitWatchCN
 {
@@ -20,7 +20,7 @@ namespace SummitWatchCN
         public const string PluginName = "SummitWatch 汉化与黑名单";
         public const string VersionValue = "1.1.0";
 
-        internal static BepInEng.ManualLogSource Log;
+        internal static ManualLogSource Log;
         private Harmony _harmony;
         private BlacklistManager _manager;
 
