@@ -93,7 +93,7 @@ namespace SummitWatchCN.Blacklist
         {
             // The capacity is only a size hint of 128 characters per entry. Longer entries just
             // make the builder grow.
-            var sb = new StringBuilder(256 + Math.Max(0, _data.entries.Count) * 128);
+            var sb = new StringBuilder(256 + _data.entries.Count * 128);
             sb.Append("{\n  \"version\": 1,\n  \"entries\": [");
             for (int i = 0; i < _data.entries.Count; i++)
             {
@@ -142,7 +142,7 @@ namespace SummitWatchCN.Blacklist
                         case 'f': sb.Append('\f'); break;
                         case 'u':
                             if (p + 3 >= s.Length) break;
-                            if (int.TryParse(s.Substring(p, 4), NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out int code))
+                            if (int.TryParse(s.Substring(p, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int code))
                                 sb.Append((char)code);
                             // p advances past 4 characters even when they are not valid hex. The
                             // bad escape is dropped, not copied.
@@ -252,7 +252,7 @@ namespace SummitWatchCN.Blacklist
         /// <summary>加入黑名单（先按 id 查找已有条目，其次按名称；找到则原地更新）。</summary>
         public static bool Add(string id, string name, string note, out BlacklistEntry entry)
         {
-            bool hasKey;
+            bool added;
             lock (Gate)
             {
                 // Inputs are trimmed here, so the lookup and the stored values both use the
@@ -269,19 +269,19 @@ namespace SummitWatchCN.Blacklist
                     entry = found;
                     // The return value means "a new entry was created". False means an existing
                     // entry was updated.
-                    hasKey = false;
+                    added = false;
                 }
                 else
                 {
                     entry = new BlacklistEntry(id, name, note);
                     _data.entries.Add(entry);
-                    hasKey = true;
+                    added = true;
                 }
             }
             // Saving happens outside the lock. Save takes the lock again, so a concurrent change
             // made in between can be written too.
             Save();
-            return hasKey;
+            return added;
         }
 
         public static bool RemoveAt(int index)
