@@ -55,7 +55,7 @@ namespace SummitWatchCN.Blacklist
 
         double _toastUntil;
         float _nextFontApply;
-        int _diagGui, _updateErrors;
+        int _guiErrors, _updateErrors;
 
         static int _fontErrors;
 
@@ -143,7 +143,7 @@ namespace SummitWatchCN.Blacklist
             {
                 // Only the first 20 drawing errors are logged. The toast is skipped for any frame
                 // in which the window draw throws.
-                if (_diagGui++ < 20) Plugin.Log.LogError("黑名单窗口绘制异常: " + e);
+                if (_guiErrors++ < 20) Plugin.Log.LogError("黑名单窗口绘制异常: " + e);
             }
         }
 
@@ -355,15 +355,15 @@ namespace SummitWatchCN.Blacklist
             if (st.Kicks >= Mathf.Max(1, BlacklistConfig.KickMaxRetries.Value))
             {
                 st.Kicking = false;
-                string msg0 = st.Name + " 无视了踢出（疑似作弊菜单拦截）";
+                string msg = st.Name + " 无视了踢出（疑似作弊菜单拦截）";
                 if (BlacklistConfig.FallbackLocalBlock.Value)
                 {
                     st.Blocking = true;
                     TickBlocking(p, st, true);
-                    msg0 += "，已在本地屏蔽";
+                    msg += "，已在本地屏蔽";
                 }
-                ShowToast(msg0);
-                SwAccess.EvidenceLine("[黑名单附属] " + msg0);
+                ShowToast(msg);
+                SwAccess.EvidenceLine("[黑名单附属] " + msg);
                 return;
             }
             st.Kicks++;

@@ -290,8 +290,8 @@ namespace SummitWatchCN.Blacklist
         {
             // Outside a room there is no local UserId, so the empty string is passed to the admin
             // check.
-            var localActor = (PhotonNetwork.InRoom && PhotonNetwork.LocalPlayer != null) ? PhotonNetwork.LocalPlayer.UserId ?? "" : "";
-            bool isAdmin = NetworkBlacklist.IsLocalAdmin(localActor);
+            var localUserId = (PhotonNetwork.InRoom && PhotonNetwork.LocalPlayer != null) ? PhotonNetwork.LocalPlayer.UserId ?? "" : "";
+            bool isAdmin = NetworkBlacklist.IsLocalAdmin(localUserId);
 
             GUILayout.BeginHorizontal();
             ConfigToggle(BlacklistConfig.EnableNetwork, "启用网络黑名单", 150);
@@ -391,7 +391,7 @@ namespace SummitWatchCN.Blacklist
                 {
                     // Add returns false when an existing entry was updated rather than a new one
                     // created; the raw fields go in and the toast uses the trimmed text.
-                    bool added = BlacklistStore.Add(_newId, _newName, _newNote, out var ignored);
+                    bool added = BlacklistStore.Add(_newId, _newName, _newNote, out _);
                     _mgr.ShowToast((added ? "已添加黑名单: " : "已更新黑名单条目: ") + (string.IsNullOrEmpty(_newName.Trim()) ? _newId.Trim() : _newName.Trim()));
                     // Fields are cleared only after a successful add, so a rejected ID can be
                     // fixed in place.

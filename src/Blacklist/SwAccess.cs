@@ -302,8 +302,8 @@ namespace SummitWatchCN.Blacklist
             if (inst == null || _profileField == null || _profileOpen == null) return;
             try
             {
-                var pos = _profileField.GetValue(inst);
-                _profileOpen.Invoke(pos, new object[] { actor });
+                var profile = _profileField.GetValue(inst);
+                _profileOpen.Invoke(profile, new object[] { actor });
             }
             catch { }
         }
