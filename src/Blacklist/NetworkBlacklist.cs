@@ -261,9 +261,8 @@ namespace SummitWatchCN.Blacklist
                 ents.Count, pards.Count, adms.Count));
         }
 
-        private static string ExtractArray(string text, string key, out int length)
+        private static string ExtractArray(string text, string key)
         {
-            length = 0;
             // Finds the first occurrence of the quoted key anywhere in the text, including inside
             // strings or nested objects. The array is taken from the next '['.
             int k = text.IndexOf("\"" + key + "\"", StringComparison.Ordinal);
@@ -292,8 +291,7 @@ namespace SummitWatchCN.Blacklist
         /// </summary>
         private static void ParseArrayValues(string text, string key, Action<string> onValue)
         {
-            int length;
-            string arr = ExtractArray(text, key, out length);
+            string arr = ExtractArray(text, key);
             if (arr == null) return;
             int pos = 0;
             while (true)
@@ -307,8 +305,7 @@ namespace SummitWatchCN.Blacklist
 
         private static void ParseArrayObjects(string text, string key, Action<string> onObject)
         {
-            int length;
-            string arr = ExtractArray(text, key, out length);
+            string arr = ExtractArray(text, key);
             if (arr == null) return;
             int pos = 0;
             while (true)
@@ -339,19 +336,19 @@ namespace SummitWatchCN.Blacklist
         {
             int k = obj.IndexOf("\"" + key + "\"", StringComparison.Ordinal);
             if (k < 0) return "";
-            // If there is no colon, IndexOf gives -1, so colon becomes 0 and reading starts at the
+            // If there is no colon, IndexOf gives -1, so pos becomes 0 and reading starts at the
             // object's first character.
-            int colon = obj.IndexOf(':', k) + 1;
-            while (colon < obj.Length && (obj[colon] == ' ' || obj[colon] == '\t')) colon++;
-            if (colon >= obj.Length || obj[colon] != '"') return "";
-            colon++;
+            int pos = obj.IndexOf(':', k) + 1;
+            while (pos < obj.Length && (obj[pos] == ' ' || obj[pos] == '\t')) pos++;
+            if (pos >= obj.Length || obj[pos] != '"') return "";
+            pos++;
             var sb = new StringBuilder();
-            while (colon < obj.Length)
+            while (pos < obj.Length)
             {
-                char c = obj[colon];
-                if (c == '\\' && colon + 1 < obj.Length)
+                char c = obj[pos];
+                if (c == '\\' && pos + 1 < obj.Length)
                 {
-                    char n = obj[colon + 1];
+                    char n = obj[pos + 1];
                     switch (n)
                     {
                         case '"': sb.Append('"'); break;
@@ -359,12 +356,12 @@ namespace SummitWatchCN.Blacklist
                         case 'n': sb.Append('\n'); break;
                         default: sb.Append(n); break;
                     }
-                    colon += 2;
+                    pos += 2;
                     continue;
                 }
                 if (c == '"') break;
                 sb.Append(c);
-                colon++;
+                pos++;
             }
             return sb.ToString();
         }
@@ -377,12 +374,12 @@ namespace SummitWatchCN.Blacklist
         {
             int k = obj.IndexOf("\"" + key + "\"", StringComparison.Ordinal);
             if (k < 0) return 0;
-            int colon = obj.IndexOf(':', k) + 1;
-            while (colon < obj.Length && (obj[colon] == ' ' || obj[colon] == '\t')) colon++;
-            int end = colon;
+            int pos = obj.IndexOf(':', k) + 1;
+            while (pos < obj.Length && (obj[pos] == ' ' || obj[pos] == '\t')) pos++;
+            int end = pos;
             while (end < obj.Length && (obj[end] == '-' || char.IsDigit(obj[end]))) end++;
             int val;
-            return int.TryParse(obj.Substring(colon, end - colon), out val) ? val : 0;
+            return int.TryParse(obj.Substring(pos, end - pos), out val) ? val : 0;
         }
     }
 }
