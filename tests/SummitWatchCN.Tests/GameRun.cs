@@ -64,8 +64,9 @@ namespace SummitWatchCN.Tests
             var output = new StringBuilder();
             string Printed() { lock (output) return output.ToString(); }
             using var p = new Process { StartInfo = psi };
-            p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Append(e.Data).Append('\n'); };
-            p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Append(e.Data).Append('\n'); };
+            DataReceivedEventHandler append = (_, e) => { if (e.Data != null) lock (output) output.Append(e.Data).Append('\n'); };
+            p.OutputDataReceived += append;
+            p.ErrorDataReceived += append;
             p.Start();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
